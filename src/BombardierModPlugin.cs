@@ -119,21 +119,21 @@ namespace BombardierMod
                 }
                 // modelTransform is read without a check, so a ModelLocator with no model
                 // transform throws here and lands in the general catch.
-                GameObject model0 = model.modelTransform.gameObject;
-                skinController = model0 ? model0.GetComponent<ModelSkinController>() : null;
+                GameObject modelObject = model.modelTransform.gameObject;
+                skinController = modelObject ? modelObject.GetComponent<ModelSkinController>() : null;
                 if (!skinController)
                 {
                     InstanceLogger.LogWarning($@"Failed to add ""{skinName}"" skin to ""{bodyName}"" because it doesn't have ""ModelSkinController"" component");
                     return;
                 }
-                renderers = model0.GetComponentsInChildren<Renderer>(true);
+                renderers = modelObject.GetComponentsInChildren<Renderer>(true);
                 skin = ScriptableObject.CreateInstance<SkinDef>();
 
                 TryCatchThrow("Icon", () => skin.icon = assetBundle.LoadAsset<Sprite>(@"Assets\SkinMods\BombardierMod\Icons\BombardierSkinDefIcon.png"));
                 skin.name = skinName;
                 //This is used for the displayed name (token)
                 skin.nameToken = "GARBENEX_SKIN_BOMBARDIERSKINDEF_NAME";
-                skin.rootObject = model0;
+                skin.rootObject = modelObject;
 
                 // The first existing skin of the controller is used as the base this skin builds
                 // on; an empty skins array throws here and is reported as "Base Skins".
