@@ -40,7 +40,7 @@ namespace BombardierMod
 
             // Skins are added only once the body catalog is ready, because body prefabs and their
             // skin controllers are looked up through it.
-            BodyCatalog.availability.CallWhenAvailable(new Action(BodyCatalogInit));
+            BodyCatalog.availability.CallWhenAvailable(BodyCatalogInit);
 
             // Hooks language loading so the display-name token resolves after the game's own
             // strings are loaded.
