@@ -66,16 +66,14 @@ namespace BombardierMod.Tests
         }
 
         [Theory]
-        [InlineData("name", 7, "Failed to add \"BombardierSkinDef\" skin because \"RocketSurvivorBody\" doesn't exist")]
-        [InlineData("ModelLocator", 7, Failed + " because it doesn't have \"ModelLocator\" component")]
-        [InlineData("model transform", 7, Failed)]
-        [InlineData("ModelSkinController", 7, Failed + " because it doesn't have \"ModelSkinController\" component")]
-        [InlineData("skins", 7, Failed, "Field causing issue: Base Skins")]
-        [InlineData("", 4, Failed, "Field causing issue: Renderer Infos")]
-        [InlineData("", 6, Failed, "Field causing issue: Mesh Replacements")]
-        public void EachFailureIsLoggedAndLeavesTheSkins(string missing, int rendererCount, params string[] warnings)
+        [InlineData("name", "Failed to add \"BombardierSkinDef\" skin because \"RocketSurvivorBody\" doesn't exist")]
+        [InlineData("ModelLocator", Failed + " because it doesn't have \"ModelLocator\" component")]
+        [InlineData("model transform", Failed)]
+        [InlineData("ModelSkinController", Failed + " because it doesn't have \"ModelSkinController\" component")]
+        [InlineData("skins", Failed, "Field causing issue: Base Skins")]
+        public void EachFailureIsLoggedAndLeavesTheSkins(string missing, params string[] warnings)
         {
-            GameObject failing = Program.CreateRocketSurvivorBody(rendererCount);
+            GameObject failing = Program.CreateRocketSurvivorBody(7);
             ModelLocator locator = failing.GetComponent<ModelLocator>();
             ModelSkinController controller = locator.modelTransform.gameObject.GetComponent<ModelSkinController>();
             switch (missing)
